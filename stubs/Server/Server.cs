@@ -2,6 +2,8 @@
  * Stand-in for the Seltano server, for trying the program on this machine: an HttpListener bound to
  * 127.0.0.1 on the port given as the first argument. POST /api/terminals issues a terminal token;
  * POST /api/receipts keeps the number it is sent with such a token; GET /api/receipts lists them.
+ * GET /dashboard is dashboard.html, for the window; a printer name as the second argument makes the
+ * page approve this terminal for that printer by itself (the tests use it).
  */
 using System;
 using System.Collections.Generic;
@@ -14,9 +16,11 @@ static class Server
 {
     static readonly List<string> Tokens = new List<string>(), Numbers = new List<string>();
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+    static string auto;
 
     static void Main(string[] args)
     {
+        auto = args.Length > 1 ? args[1] : null;
         var http = new HttpListener();
         http.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
         http.Start();
@@ -52,6 +56,16 @@ static class Server
             Send(res, 200, new { ok = true });
         }
         else if (route == "GET /api/receipts") Send(res, 200, new { numbers = Numbers });
+        else if (route == "GET /dashboard")
+        {
+            Cookie lang = req.Cookies["pnm_lang"];
+            byte[] page = Encoding.UTF8.GetBytes(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dashboard.html"))
+                .Replace("{{lang}}", lang == null ? "—" : WebUtility.HtmlEncode(lang.Value))
+                .Replace("{{numbers}}", Numbers.Count == 0 ? "—" : WebUtility.HtmlEncode(string.Join("، ", Numbers)))
+                .Replace("{{auto}}", Json.Serialize(auto)));
+            res.ContentType = "text/html; charset=utf-8";
+            res.OutputStream.Write(page, 0, page.Length);
+        }
         else Send(res, 404, new { error = "not found" });
     }
 
