@@ -149,31 +149,31 @@ namespace Microsoft.Web.WebView2.Core
             return core;
         }
 
-        // Raised on the UI thread, as WebView2 does.
+        // Raised on the UI thread, as WebView2 does; other events (screencast frames, targets) are not posted there.
         void OnEvent(string method, Dictionary<string, object> args)
         {
-            ui.BeginInvoke((Action)(() =>
-            {
-                if (method == "Page.loadEventFired")
-                    NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs());
-                else if (method == "Fetch.requestPaused")
+            Action raise = null;
+            if (method == "Page.loadEventFired")
+                raise = () => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs());
+            else if (method == "Fetch.requestPaused")
+                raise = () =>
                 {
                     var e = new CoreWebView2NavigationStartingEventArgs { Uri = (string)((Dictionary<string, object>)args["request"])["url"] };
                     NavigationStarting?.Invoke(this, e);
                     if (e.Cancel) Chromium.Call("Fetch.failRequest", new { requestId = args["requestId"], errorReason = "Aborted" });
                     else Chromium.Call("Fetch.continueRequest", new { requestId = args["requestId"] });
-                }
-                else if (method == "Page.windowOpen")
-                    NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = (string)args["url"] });
-                else if (method == "Runtime.bindingCalled" && (string)args["name"] == Binding)
-                    WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = (string)args["payload"] });
-            }));
-            // A page gets no second window here: what it opens is closed at once.
-            if (method == "Target.targetCreated")
+                };
+            else if (method == "Page.windowOpen")
+                raise = () => NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = (string)args["url"] });
+            else if (method == "Runtime.bindingCalled" && (string)args["name"] == Binding)
+                raise = () => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = (string)args["payload"] });
+            else if (method == "Target.targetCreated")
             {
+                // A page gets no second window here: what it opens is closed at once.
                 var target = (Dictionary<string, object>)args["targetInfo"];
                 if (target.ContainsKey("openerId")) Chromium.Call("Target.closeTarget", new { targetId = target["targetId"] }, true);
             }
+            if (raise != null) ui.BeginInvoke(raise);
         }
 
         public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
