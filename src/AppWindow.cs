@@ -126,7 +126,7 @@ namespace Seltano
             core.Settings.IsGeneralAutofillEnabled = false;
             // Appending a marker lets the server tell these requests apart from an ordinary
             // browser.
-            core.Settings.UserAgent = core.Settings.UserAgent + " SeltanoApp/1.2.1";
+            core.Settings.UserAgent = core.Settings.UserAgent + " " + App.UserAgentMark;
 
             var uri = new Uri(server);
 

@@ -38,7 +38,7 @@ namespace Seltano {
 
         static bool ServiceExists() {
             // Only a service named exactly Seltano counts.
-            return System.ServiceProcess.ServiceController.GetServices().Any(s => s.ServiceName == "Seltano");
+            return System.ServiceProcess.ServiceController.GetServices().Any(s => s.ServiceName == App.ServiceName);
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace Seltano {
 
         public static void Install(string server) {
             // Free the files - a running binary can't be overwritten
-            if (ServiceExists()) { Sc("stop Seltano"); System.Threading.Thread.Sleep(2000); }
+            if (ServiceExists()) { Sc("stop " + App.ServiceName); System.Threading.Thread.Sleep(2000); }
 
             Directory.CreateDirectory(App.InstallDir);
             string self = Application.ExecutablePath;
@@ -146,20 +146,20 @@ namespace Seltano {
             string sc = "binPath= \"\\\"" + App.InstallExe + "\\\" /service\"";
             // Reconfiguring an existing service avoids a duplicate-name failure from sc create;
             // for an install path P the argument reads binPath= "\"P\" /service".
-            if (ServiceExists()) Sc("config Seltano " + sc + " start= auto");
-            else                 Sc("create Seltano " + sc + " start= auto DisplayName= \"Seltano\"");
-            Sc("description Seltano \"Seltano: keeps the program up to date and reads printed receipt numbers.\"");
+            if (ServiceExists()) Sc("config " + App.ServiceName + " " + sc + " start= auto");
+            else                 Sc("create " + App.ServiceName + " " + sc + " start= auto DisplayName= \"Seltano\"");
+            Sc("description " + App.ServiceName + " \"Seltano: keeps the program up to date and reads printed receipt numbers.\"");
             // The failure count resets after 86400 seconds (one day); the first two crashes
             // restart after 5 seconds, the third and later after 30 seconds.
-            Sc("failure Seltano reset= 86400 actions= restart/5000/restart/5000/restart/30000");
+            Sc("failure " + App.ServiceName + " reset= 86400 actions= restart/5000/restart/5000/restart/30000");
             // The service starts only after its path, description and recovery actions are set.
-            Sc("start Seltano");
+            Sc("start " + App.ServiceName);
 
             // UninstallString runs the installed copy with /uninstall, and NoModify and NoRepair
             // set to 1 leave only a remove action.
             using (RegistryKey k = Registry.LocalMachine.CreateSubKey(UninstallKey)) {
                 k.SetValue("DisplayName", "جاهز");
-                k.SetValue("DisplayVersion", "1.2.1");
+                k.SetValue("DisplayVersion", App.Version);
                 k.SetValue("Publisher", "PritaTor");
                 k.SetValue("DisplayIcon", App.InstallExe);
                 k.SetValue("UninstallString", "\"" + App.InstallExe + "\" /uninstall");
@@ -167,7 +167,7 @@ namespace Seltano {
                 k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
             }
 
-            Log.Write("installed 1.2.1");
+            Log.Write("installed " + App.Version);
         }
 
         // The window is not a child of anything - explorer.exe keeps it running
@@ -223,7 +223,7 @@ namespace Seltano {
 
         public static void Uninstall() {
             // Stop the service first - it's what holds the files open
-            if (ServiceExists()) { Sc("stop Seltano"); System.Threading.Thread.Sleep(2000); Sc("delete Seltano"); }
+            if (ServiceExists()) { Sc("stop " + App.ServiceName); System.Threading.Thread.Sleep(2000); Sc("delete " + App.ServiceName); }
             // Kills every other process with the program's name, but never the one running this
             // uninstall.
             foreach (Process p in Process.GetProcessesByName("Seltano")) {
