@@ -113,7 +113,7 @@ namespace Seltano
                 // A failure in test mode goes into the output file instead of a dialog, so the
                 // harness sees the exception.
                 if (testOut != null) { File.WriteAllText(testOut, "ERROR " + ex); Close(); }
-                else { Ui.Message("تعذّر فتح نافذة جاهز. أعد تثبيت البرنامج، أو تواصل معنا إن تكررت المشكلة.", true); Close(); return; }
+                else { Ui.Message("تعذّر فتح نافذة جاهز. أعد تثبيت البرنامج، أو تواصل معنا إن تكررت المشكلة.", true); Close(); }
                 return;
             }
 
